@@ -7,6 +7,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -84,7 +85,7 @@ namespace GalmeDex.Launcher
             Controls.AddRange(new Control[] { title, installedLabel, status, bar, detail, news, primary, secondary, footer, details, uninstall });
             foreach (Control c in Controls) baseBounds[c] = c.Bounds;
             HandleCreated += (s, e) => ApplyScale();
-            DpiChanged += (s, e) => ApplyScale();
+            try { WatchDpi(); } catch (TypeLoadException) { } // o Windows Forms do Mono não tem DpiChanged
 
             primary.Click += (s, e) => { if (primaryAction != null) primaryAction(); };
             secondary.Click += (s, e) => { if (secondaryAction != null) secondaryAction(); };
@@ -100,6 +101,9 @@ namespace GalmeDex.Launcher
             ShowInstalled();
             SetButtons(null, null, null, null);
         }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        void WatchDpi() { DpiChanged += (s, e) => ApplyScale(); }
 
         void ApplyScale()
         {
@@ -784,11 +788,7 @@ namespace GalmeDex.Launcher
                 f.Ui0(() => { f.installedLabel.Text = header; f.news.Text = newsText; });
                 shot.Item4();
                 Application.DoEvents();
-                using (var bitmap = new Bitmap(f.Width, f.Height))
-                {
-                    f.DrawToBitmap(bitmap, new Rectangle(0, 0, f.Width, f.Height));
-                    bitmap.Save(Path.Combine(folder, shot.Item1 + ".png"));
-                }
+                SaveShot(f, Path.Combine(folder, shot.Item1 + ".png"));
             }
 
             // Estados do envio de defeitos (F6) e do consentimento.
@@ -818,7 +818,26 @@ namespace GalmeDex.Launcher
             using (var bitmap = new Bitmap(form.Width, form.Height))
             {
                 form.DrawToBitmap(bitmap, new Rectangle(0, 0, form.Width, form.Height));
+                // O DrawToBitmap do Mono pinta só o formulário: os controles de dentro vão um a um.
+                if (Type.GetType("Mono.Runtime") != null)
+                    using (var g = Graphics.FromImage(bitmap)) DrawChildren(form, g, form.PointToScreen(Point.Empty) - (Size)form.Location);
                 bitmap.Save(path);
+            }
+        }
+
+        static void DrawChildren(Control parent, Graphics g, Point origin)
+        {
+            for (int i = parent.Controls.Count - 1; i >= 0; i--)
+            {
+                Control c = parent.Controls[i];
+                if (!c.Visible || c.Width <= 0 || c.Height <= 0) continue;
+                var at = origin + (Size)c.Location;
+                using (var part = new Bitmap(c.Width, c.Height))
+                {
+                    c.DrawToBitmap(part, new Rectangle(0, 0, c.Width, c.Height));
+                    g.DrawImage(part, at);
+                }
+                DrawChildren(c, g, at);
             }
         }
         void Ui0(Action a) { a(); }

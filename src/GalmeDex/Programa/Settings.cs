@@ -42,7 +42,8 @@ namespace GalmeDex.Launcher
 
         static string GetTestRoot()
         {
-            return null;
+            string root = Environment.GetEnvironmentVariable("SPG_TEST_ROOT");
+            return string.IsNullOrEmpty(root) ? null : Path.GetFullPath(root);
         }
 
         public static readonly CultureInfo Br = new CultureInfo("pt-BR");

@@ -60,7 +60,7 @@ namespace GalmeDex.Launcher
         {
             var saved = Path.Combine(userData, "Saved");
             var files = new List<KeyValuePair<string, byte[]>>();
-            Func<string, string> path = relative => Path.Combine(saved, relative);
+            Func<string, string> path = relative => Path.Combine(saved, relative.Replace('\\', Path.DirectorySeparatorChar));
 
             AddText(files, "Jogo/defeitos.jsonl", path("Jogo\\defeitos.jsonl"), false);
             AddText(files, "Testes/turnos.jsonl", path("Testes\\turnos.jsonl"), false);
