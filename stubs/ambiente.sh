@@ -21,9 +21,9 @@ if [ ! -f "$GALMEDEX_AMBIENTE/site.pem" ]; then
     openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=arquivos-do-jogo.example" \
         -addext "subjectAltName=DNS:arquivos-do-jogo.example,DNS:defeitos.example" \
         -keyout "$GALMEDEX_AMBIENTE/site.key" -out "$GALMEDEX_AMBIENTE/site.crt" 2>/dev/null &&
-        cat "$GALMEDEX_AMBIENTE/site.key" "$GALMEDEX_AMBIENTE/site.crt" > "$GALMEDEX_AMBIENTE/site.pem" &&
-        cert-sync --user --quiet "$GALMEDEX_AMBIENTE/site.crt"
+        cat "$GALMEDEX_AMBIENTE/site.key" "$GALMEDEX_AMBIENTE/site.crt" > "$GALMEDEX_AMBIENTE/site.pem"
 fi
+cert-sync --user --quiet "$GALMEDEX_AMBIENTE/site.crt"
 
 # O runtime do Visual C++ de um PC de jogador, como Install.VcRuntimeInstalled o lê.
 export MONO_REGISTRY_PATH=$GALMEDEX_AMBIENTE/registro

@@ -56,8 +56,10 @@ namespace GalmeDex.Launcher.Tests
             {
                 site.Publish("1.0");
                 string zip = Path.Combine(site.Folder, "jogo-1.0.zip");
+                var ask = WebRequest.Create(site.Url + "jogo-1.0.zip");
+                ask.Proxy = null; // direto ao site, seja qual for o proxy que outro teste pôs
                 string etag;
-                using (var answer = WebRequest.Create(site.Url + "jogo-1.0.zip").GetResponse()) etag = answer.Headers["ETag"];
+                using (var answer = ask.GetResponse()) etag = answer.Headers["ETag"];
                 Directory.CreateDirectory(launcher.Home);
                 File.WriteAllBytes(Path.Combine(launcher.Home, "baixando.zip"), File.ReadAllBytes(zip).Take(1000).ToArray());
                 File.WriteAllText(Path.Combine(launcher.Home, "baixando.json"), "{\"versao\":\"1.0\",\"sha256\":\"" + Sha256(File.ReadAllBytes(zip))
