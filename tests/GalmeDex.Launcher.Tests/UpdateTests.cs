@@ -12,7 +12,7 @@ namespace GalmeDex.Launcher.Tests
     public class UpdateTests
     {
         [Fact]
-        public void FirstInstallDownloadsInstallsAndOpens()
+        public void InstallUpdateAndACrashOffersTheGoodVersion()
         {
             using (var site = new Site())
             using (var launcher = new Launcher())
@@ -23,17 +23,8 @@ namespace GalmeDex.Launcher.Tests
                 Assert.Equal("1.0", launcher.Pointer("boa.txt"));
                 Assert.True(File.Exists(Path.Combine(launcher.Home, "versoes", "1.0", ".pronto")));
                 Assert.Contains("a versão 1.0 abriu bem", launcher.Log);
-            }
-        }
 
-        [Fact]
-        public void UpdateKeepsThePreviousVersionAndACrashOffersTheGoodOne()
-        {
-            using (var site = new Site())
-            using (var launcher = new Launcher())
-            {
-                site.Publish("1.0");
-                Assert.Equal(0, launcher.Run(site, "--automatico", "--site", site.Url));
+                // Uma versão nova: a de antes fica como anterior, e some a pasta que nenhum apontador nomeia.
                 Directory.CreateDirectory(Path.Combine(launcher.Home, "versoes", "0.9"));
                 site.Publish("1.1");
                 Assert.Equal(0, launcher.Run(site, "--automatico", "--site", site.Url));
