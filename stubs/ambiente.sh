@@ -16,10 +16,10 @@ fi
 [ -x "$GALMEDEX_AMBIENTE/pwsh/pwsh" ] ||
     dotnet tool install --tool-path "$GALMEDEX_AMBIENTE/pwsh" PowerShell --version 7.6.10
 
-# Certificado do site substituto para os dois nomes https fixos no iniciador, de confiança para o Mono.
-if [ ! -f "$GALMEDEX_AMBIENTE/site.pem" ]; then
+# Certificado do site substituto para os três nomes https fixos no iniciador, de confiança para o Mono.
+if ! openssl x509 -noout -text -in "$GALMEDEX_AMBIENTE/site.crt" 2>/dev/null | grep -q DNS:site.example; then
     openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=arquivos-do-jogo.example" \
-        -addext "subjectAltName=DNS:arquivos-do-jogo.example,DNS:defeitos.example" \
+        -addext "subjectAltName=DNS:arquivos-do-jogo.example,DNS:defeitos.example,DNS:site.example" \
         -keyout "$GALMEDEX_AMBIENTE/site.key" -out "$GALMEDEX_AMBIENTE/site.crt" 2>/dev/null &&
         cat "$GALMEDEX_AMBIENTE/site.key" "$GALMEDEX_AMBIENTE/site.crt" > "$GALMEDEX_AMBIENTE/site.pem"
 fi

@@ -1,9 +1,9 @@
 #!/usr/bin/env python3
-"""Substituto (stand-in) dos servidores do GalmeDex, que daqui não se alcançam: o site (versao.json),
+"""Substituto (stand-in) dos servidores do GalmeDex, que daqui não se alcançam: o site https://site.example/ (versao.json),
 o host de arquivos arquivos-do-jogo.example e o recebedor de defeitos https://defeitos.example/api/defeitos.
 Uso: python3 stubs/site.py PORTA PASTA  (escuta em 127.0.0.1 e serve o que está em PASTA).
-Os dois endereços https, fixos no iniciador, chegam por este mesmo servidor como proxy (http_proxy):
-o CONNECT é atendido com TLS sob o certificado que stubs/ambiente.sh faz para os dois nomes."""
+Os três endereços https, fixos no iniciador, chegam por este mesmo servidor como proxy (http_proxy):
+o CONNECT é atendido com TLS sob o certificado que stubs/ambiente.sh faz para os três nomes."""
 import hashlib, http.server, io, json, os, re, ssl, sys, urllib.parse, zipfile
 
 FILES_HOST = "arquivos-do-jogo.example"

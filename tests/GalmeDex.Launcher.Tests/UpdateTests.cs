@@ -40,6 +40,19 @@ namespace GalmeDex.Launcher.Tests
         }
 
         [Fact]
+        public void ASiteThatIsNotLocalIsIgnored()
+        {
+            using (var site = new Site())
+            using (var launcher = new Launcher())
+            {
+                // Só começa com os dígitos locais: o iniciador fica no site de sempre, e não pede /nada/versao.json.
+                site.Publish("1.0");
+                Assert.Equal(0, launcher.Run(site, "--automatico", "--site", "http://127.0.0.1.nao-local.example:" + site.Port + "/nada/"));
+                Assert.Equal("1.0", launcher.Pointer("atual.txt"));
+            }
+        }
+
+        [Fact]
         public void AnInterruptedDownloadResumesWithRange()
         {
             using (var site = new Site())

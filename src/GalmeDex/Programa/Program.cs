@@ -48,7 +48,9 @@ namespace GalmeDex.Launcher
                 // `--site ADDRESS`: só vale o endereço local.
                 string[] ag = Environment.GetCommandLineArgs();
                 int ax = Array.IndexOf(ag, "--site");
-                if (ax > 0 && ax + 1 < ag.Length && ag[ax + 1].StartsWith("http://127.0.0.1"))
+                Uri local;
+                if (ax > 0 && ax + 1 < ag.Length && Uri.TryCreate(ag[ax + 1], UriKind.Absolute, out local)
+                    && local.Scheme == Uri.UriSchemeHttp && local.Host == "127.0.0.1")
                     Settings.Site = ag[ax + 1];
 
                 Application.EnableVisualStyles();
