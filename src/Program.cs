@@ -15,19 +15,19 @@ namespace GalmeDex.Launcher
         static void Main()
         {
             // Reexamina o que a última execução registrou. Não abre janela nem conecta.
-            int at = Array.IndexOf(Environment.GetCommandLineArgs(), "--conferir-saida");
-            if (at > 0)
+            int conferir = Array.IndexOf(Environment.GetCommandLineArgs(), "--conferir-saida");
+            if (conferir > 0)
             {
-                string[] v = Environment.GetCommandLineArgs();
+                string[] args = Environment.GetCommandLineArgs();
                 long code;
-                if (at + 2 >= v.Length || !System.IO.File.Exists(v[at + 1]) || !long.TryParse(v[at + 2], out code))
+                if (conferir + 2 >= args.Length || !System.IO.File.Exists(args[conferir + 1]) || !long.TryParse(args[conferir + 2], out code))
                 {
                     Console.WriteLine("erro: uso --conferir-saida <registro existente> <código de saída>");
                     Environment.ExitCode = 2;
                     return;
                 }
                 string why;
-                bool ok = Install.OpenedWell(true, (int)code, System.IO.File.ReadAllText(v[at + 1]), out why);
+                bool ok = Install.OpenedWell(true, (int)code, System.IO.File.ReadAllText(args[conferir + 1]), out why);
                 Console.WriteLine((ok ? "boa: " : "queda: ") + why);
                 Environment.ExitCode = ok ? 0 : 1;
                 return;
@@ -46,17 +46,15 @@ namespace GalmeDex.Launcher
                     System.Net.SecurityProtocolType.Tls12;
 
                 // `--site ADDRESS`: só vale o endereço local.
-                string[] ag = Environment.GetCommandLineArgs();
-                int ax = Array.IndexOf(ag, "--site");
+                string[] args = Environment.GetCommandLineArgs();
+                int site = Array.IndexOf(args, "--site");
                 Uri local;
-                if (ax > 0 && ax + 1 < ag.Length && Uri.TryCreate(ag[ax + 1], UriKind.Absolute, out local)
+                if (site > 0 && site + 1 < args.Length && Uri.TryCreate(args[site + 1], UriKind.Absolute, out local)
                     && local.Scheme == Uri.UriSchemeHttp && local.Host == "127.0.0.1")
-                    Settings.Site = ag[ax + 1];
+                    Settings.Site = args[site + 1];
 
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
-
-                string[] args = Environment.GetCommandLineArgs();
 
                 if (Array.IndexOf(args, "--desinstalar") > 0)
                 {
