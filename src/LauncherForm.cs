@@ -73,7 +73,7 @@ namespace GalmeDex.Launcher
             news = MakeLabel("", new Font("Segoe UI", 9F), Text2, 22, 180, 440, 46);
             primary = MakeButton(22, 236, 213, Accent, ColorTranslator.FromHtml("#161616"));
             secondary = MakeButton(245, 236, 213, Track, Text1);
-            footer = MakeLabel("Iniciador versão " + 4, new Font("Segoe UI", 8F), Text2, 22, 276, 200, 18);
+            footer = MakeLabel("Iniciador versão " + Settings.LauncherVersion, new Font("Segoe UI", 8F), Text2, 22, 276, 200, 18);
             details = new LinkLabel { Text = "Detalhes", Left = 400, Top = 276, Width = 60, Height = 18,
                 LinkColor = Text2, BackColor = Background, Font = new Font("Segoe UI", 8F) };
             details.LinkClicked += (s, e) => OpenFile(Settings.Log);
@@ -209,7 +209,7 @@ namespace GalmeDex.Launcher
             {
                 Directory.CreateDirectory(Settings.Versions);
                 Directory.CreateDirectory(Settings.UserData);
-                log.Write("iniciador " + 4 + " em " + Application.ExecutablePath);
+                log.Write("iniciador " + Settings.LauncherVersion + " em " + Application.ExecutablePath);
                 InstallSelf();
                 // Sobras de uma extração interrompida não ficam ocupando o disco.
                 foreach (string d in Directory.GetDirectories(Settings.Versions, "*.tmp"))
@@ -234,7 +234,7 @@ namespace GalmeDex.Launcher
                     }
                     return;
                 }
-                if (manifest.iniciador_minimo > 4)
+                if (manifest.iniciador_minimo > Settings.LauncherVersion)
                 {
                     SetState("Este iniciador está velho.", Danger, "Baixe o novo na página do jogo.", -1);
                     SetButtons("Abrir a página", () => OpenUrl("https://pagina-do-jogo.example/"),
@@ -329,7 +329,7 @@ namespace GalmeDex.Launcher
             try
             {
                 var req = (HttpWebRequest)WebRequest.Create(Settings.Site + file + "?t=" + DateTime.UtcNow.Ticks);
-                req.Timeout = 30000; req.ReadWriteTimeout = 30000;
+                req.Timeout = Settings.TimeoutMs; req.ReadWriteTimeout = Settings.TimeoutMs;
                 req.Headers[HttpRequestHeader.CacheControl] = "no-cache";
                 using (var resp = req.GetResponse())
                 using (var reader = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
@@ -428,7 +428,7 @@ namespace GalmeDex.Launcher
             try
             {
                 var req = (HttpWebRequest)WebRequest.Create(manifest.url);
-                req.Timeout = 30000; req.ReadWriteTimeout = 30000;
+                req.Timeout = Settings.TimeoutMs; req.ReadWriteTimeout = Settings.TimeoutMs;
                 if (got > 0 && p != null && p.etag != null) { req.AddRange(got); req.Headers[HttpRequestHeader.IfMatch] = p.etag; }
                 using (var resp = (HttpWebResponse)req.GetResponse())
                 {
@@ -579,7 +579,7 @@ namespace GalmeDex.Launcher
             {
                 SetState("Falta um componente da Microsoft.", Danger,
                     "O jogo precisa do Visual C++. Instale pelo botão abaixo (o Windows pede permissão só para ele) e depois clique em \"Já instalei, jogar\".", -1);
-                SetButtons("Baixar o componente", () => OpenUrl("https://aka.ms/vs/17/release/vc_redist.x64.exe"),
+                SetButtons("Baixar o componente", () => OpenUrl(Settings.VcRedistUrl),
                     "Já instalei, jogar", () => Play(version));
                 return;
             }
@@ -596,7 +596,7 @@ namespace GalmeDex.Launcher
             {
                 try
                 {
-                    bool exited = game.WaitForExit(60000);
+                    bool exited = game.WaitForExit(Settings.OpenCheckSeconds * 1000);
                     string can;
                     if (!Install.OpenedWell(exited, exited ? game.ExitCode : 0, Install.GameLogText(Install.GameLogPath(), opened), out can))
                     {
@@ -643,7 +643,7 @@ namespace GalmeDex.Launcher
             {
                 try
                 {
-                    DefectPack.Package package = DefectPack.Build(Settings.UserData, Settings.Log, version, 4);
+                    DefectPack.Package package = DefectPack.Build(Settings.UserData, Settings.Log, version, Settings.LauncherVersion);
                     log.Write("defeitos: pacote " + package.Code + " com " + package.Files + " arquivos, " + package.Photos + " fotos, " + package.Zip.Length + " bytes");
                     SetState("Enviando os defeitos…", Text1, "Se fechar esta janela agora, o envio para.", -1);
                     string refused = DefectPack.Send(package);

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace GalmeDex.Launcher.Tests
 {
-    // O pacote de defeitos como a janela o monta e envia: Build(Settings.UserData, Settings.Log, versão, 4), depois Send.
+    // O pacote de defeitos como a janela o monta e envia: Build(Settings.UserData, Settings.Log, versão, Settings.LauncherVersion), depois Send.
     [Collection("isolada")]
     public class DefectPackTests
     {
@@ -48,7 +48,7 @@ namespace GalmeDex.Launcher.Tests
             Directory.CreateDirectory(Saved("Jogo/defeitos"));
             using (var photo = new Bitmap(40, 30)) photo.Save(Saved("Jogo/defeitos/defeito-0001-20261211-101010.png"));
 
-            var package = DefectPack.Build(Settings.UserData, Settings.Log, "1.0", 4);
+            var package = DefectPack.Build(Settings.UserData, Settings.Log, "1.0", Settings.LauncherVersion);
             var entries = Entries(package.Zip);
             Assert.Equal(new[] { "Jogo/defeitos.jsonl", "Jogo/defeitos/defeito-0001-20261211-101010.jpg", "Jogo/trajeto-20261211-101010.csv",
                 "Logs/GalmeDex.log", "Testes/turnos.jsonl", "iniciador.log", "manifesto.json" }, entries.Keys.OrderBy(k => k, StringComparer.Ordinal));
@@ -78,7 +78,7 @@ namespace GalmeDex.Launcher.Tests
             string rows = string.Concat(Enumerable.Range(0, 100000).Select(i => i + ",linha do trajeto\n"));
             Write("Jogo/trajeto-20261211-101010.csv", "turno,onde\n" + rows);
 
-            var entries = Entries(DefectPack.Build(Settings.UserData, Settings.Log, "1.0", 4).Zip);
+            var entries = Entries(DefectPack.Build(Settings.UserData, Settings.Log, "1.0", Settings.LauncherVersion).Zip);
             string log = Encoding.UTF8.GetString(entries["Logs/GalmeDex.log"]);
             Assert.StartsWith("começo\n", log);
             Assert.EndsWith("\nfim", log);
@@ -104,7 +104,7 @@ namespace GalmeDex.Launcher.Tests
             using (var site = new Site())
             {
                 WebRequest.DefaultWebProxy = new WebProxy(site.Url);
-                var package = DefectPack.Build(Settings.UserData, Settings.Log, "1.0", 4);
+                var package = DefectPack.Build(Settings.UserData, Settings.Log, "1.0", Settings.LauncherVersion);
                 Assert.Null(DefectPack.Send(package));
                 Assert.Equal(package.Zip, File.ReadAllBytes(Path.Combine(site.Folder, "defeitos", package.Code + ".zip")));
                 Assert.Equal("formato", DefectPack.Send(new DefectPack.Package { Zip = Encoding.UTF8.GetBytes("não é zip") }));
