@@ -346,7 +346,7 @@ namespace GalmeDex.Launcher
                 {
                     body.Write(package.Zip, 0, package.Zip.Length);
                 }
-                using (var answer = (HttpWebResponse)request.GetResponse())
+                using (request.GetResponse())
                 {
                     return null;
                 }

@@ -109,7 +109,7 @@ namespace GalmeDex.Launcher
         {
             uint dpi = 0;
             try { dpi = GetDpiForWindow(Handle); } catch (Exception) { }
-            float scale = (dpi > 0 ? (int)dpi : 96) / 96f;
+            float scale = (dpi > 0 ? dpi : 96) / 96f;
             Func<int, int> s = v => (int)Math.Round(v * scale);
             ClientSize = new Size(s(480), s(300));
             foreach (KeyValuePair<Control, Rectangle> kv in baseBounds)
@@ -138,7 +138,7 @@ namespace GalmeDex.Launcher
             e.Graphics.FillRectangle(new SolidBrush(Accent), 0, 0, (int)(bar.Width * Math.Min(1, progress)), bar.Height);
         }
 
-        /// <summary>Modo de teste (-auto): segue o caminho todo sozinho, sem interação.</summary>
+        /// <summary>Modo de teste (--automatico): segue o caminho todo sozinho, sem interação.</summary>
         public bool RunHeadless()
         {
             log.Write("--- teste automático");
@@ -157,15 +157,15 @@ namespace GalmeDex.Launcher
         void Ui(Action a)
         {
             if (headless || IsDisposed) return;
-            if (InvokeRequired) { try { BeginInvoke((Delegate)a); } catch (Exception) { } }
+            if (InvokeRequired) { try { BeginInvoke(a); } catch (Exception) { } }
             else a();
         }
 
-        void SetState(string text, Color color, string more, double bar0)
+        void SetState(string text, Color color, string more, double barProgress)
         {
-            if (headless) { if (bar0 < 0 || text != lastLogged) log.Write("estado: " + text + (string.IsNullOrEmpty(more) ? "" : " | " + more.Replace("\n", " "))); }
+            if (headless) { if (barProgress < 0 || text != lastLogged) log.Write("estado: " + text + (string.IsNullOrEmpty(more) ? "" : " | " + more.Replace("\n", " "))); }
             lastLogged = text;
-            Ui(() => { status.Text = text; status.ForeColor = color; statusColor = color; detail.Text = more ?? ""; progress = bar0; bar.Invalidate(); });
+            Ui(() => { status.Text = text; status.ForeColor = color; statusColor = color; detail.Text = more ?? ""; progress = barProgress; bar.Invalidate(); });
         }
 
         void SetButtons(string first, Action firstAction, string second, Action secondAction)
@@ -200,7 +200,7 @@ namespace GalmeDex.Launcher
             Ui(() => installedLabel.Text = current == null ? "Nenhuma versão instalada ainda." : "Versão " + current + " instalada.");
         }
 
-        static string Mb(long bytes) { return (Math.Round(bytes / 1000000.0)).ToString("N0", Settings.Br) + " MB"; }
+        static string Mb(long bytes) { return Math.Round(bytes / 1000000.0).ToString("N0", Settings.Br) + " MB"; }
         static string Gb(long bytes) { return (bytes / 1000000000.0).ToString("0.0", Settings.Br) + " GB"; }
 
         void Start()
@@ -361,12 +361,12 @@ namespace GalmeDex.Launcher
         {
             string keepLabel = current != null ? "Jogar a " + current + " agora" : null;
             Action keepAction = current != null ? (Action)(() => { stopDownload = true; Play(current); }) : null;
-            long free_needed = manifest.tamanho * 3; // zip + pasta sem o zip passageiro + margem
+            long freeNeeded = manifest.tamanho * 3; // zip + pasta sem o zip passageiro + margem
             var drive = new DriveInfo(Path.GetPathRoot(Settings.Home));
-            if (drive.AvailableFreeSpace < free_needed)
+            if (drive.AvailableFreeSpace < freeNeeded)
             {
                 SetState("Falta espaço no disco " + drive.Name.TrimEnd('\\', ':') + ".", Danger,
-                    "Faltam cerca de " + Gb(free_needed - drive.AvailableFreeSpace) + " (precisa de " + Gb(free_needed) + ", tem " + Gb(drive.AvailableFreeSpace) + "). Libere espaço e tente de novo.", -1);
+                    "Faltam cerca de " + Gb(freeNeeded - drive.AvailableFreeSpace) + " (precisa de " + Gb(freeNeeded) + ", tem " + Gb(drive.AvailableFreeSpace) + "). Libere espaço e tente de novo.", -1);
                 SetButtons(current != null ? "Jogar a " + current : "Tentar de novo",
                     current != null ? (Action)(() => Play(current)) : Retry, "Fechar", Finish);
                 return;
@@ -597,10 +597,10 @@ namespace GalmeDex.Launcher
                 try
                 {
                     bool exited = game.WaitForExit(Settings.OpenCheckSeconds * 1000);
-                    string can;
-                    if (!Install.OpenedWell(exited, exited ? game.ExitCode : 0, Install.GameLogText(Install.GameLogPath(), opened), out can))
+                    string why;
+                    if (!Install.OpenedWell(exited, exited ? game.ExitCode : 0, Install.GameLogText(Install.GameLogPath(), opened), out why))
                     {
-                        log.Write("a versão " + version + " " + can);
+                        log.Write("a versão " + version + " " + why);
                         OfferPrevious(version);
                         return;
                     }
@@ -608,7 +608,7 @@ namespace GalmeDex.Launcher
                     {
                         Install.WritePointer("boa.txt", version);
                         openedOk = true;
-                        log.Write("a versão " + version + " abriu bem (" + can + ")");
+                        log.Write("a versão " + version + " abriu bem (" + why + ")");
                         Install.Clean(log);
                     }
                 }
@@ -784,8 +784,7 @@ namespace GalmeDex.Launcher
             };
             foreach (Tuple<string, string, string, Action> shot in shots)
             {
-                string header = shot.Item2, newsText = shot.Item3;
-                f.Ui0(() => { f.installedLabel.Text = header; f.news.Text = newsText; });
+                f.installedLabel.Text = shot.Item2; f.news.Text = shot.Item3;
                 shot.Item4();
                 Application.DoEvents();
                 SaveShot(f, Path.Combine(folder, shot.Item1 + ".png"));
@@ -801,14 +800,14 @@ namespace GalmeDex.Launcher
             f.SetButtons("Tentar de novo", noop, "Jogar", noop);
             Application.DoEvents();
             SaveShot(f, Path.Combine(folder, "envio_sem_internet.png"));
-            using (Form f2 = ConsentDialog())
+            using (Form consent = ConsentDialog())
             {
-                f2.StartPosition = FormStartPosition.Manual;
-                f2.Location = new Point(-32000, -32000);
-                f2.Show();
+                consent.StartPosition = FormStartPosition.Manual;
+                consent.Location = new Point(-32000, -32000);
+                consent.Show();
                 Application.DoEvents();
-                SaveShot(f2, Path.Combine(folder, "envio_consentimento.png"));
-                f2.Close();
+                SaveShot(consent, Path.Combine(folder, "envio_consentimento.png"));
+                consent.Close();
             }
             f.Close();
         }
@@ -840,7 +839,6 @@ namespace GalmeDex.Launcher
                 DrawChildren(c, g, at);
             }
         }
-        void Ui0(Action a) { a(); }
 
         /// <summary>No modo de fotos a janela aparece sem roubar o foco e não busca versão nova.</summary>
         bool photoMode;
